@@ -1,0 +1,1 @@
+echo The application has started.
