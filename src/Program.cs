@@ -44,8 +44,8 @@ internal static class WindowsSetup
         string local = Environment.GetEnvironmentVariable("LOCALAPPDATA");
         if (string.IsNullOrWhiteSpace(local))
             local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        string roots = Path.Combine(local, "Agent Army", "releases");
-        Directory.CreateDirectory(roots);
+        string releases = Path.Combine(local, "Agent Army", "releases");
+        Directory.CreateDirectory(releases);
 
         using (Stream input = Assembly.GetExecutingAssembly()
             .GetManifestResourceStream("payload.zip"))
@@ -55,10 +55,10 @@ internal static class WindowsSetup
             // payload lands in a new folder.
             string hash = BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "")
                 .Substring(0, 20);
-            string target = Path.Combine(roots, hash);
+            string target = Path.Combine(releases, hash);
             if (File.Exists(Path.Combine(target, "Start-Agent-Army.cmd"))) return target;
 
-            string pending = Path.Combine(roots, Guid.NewGuid().ToString("N") + ".pending");
+            string pending = Path.Combine(releases, Guid.NewGuid().ToString("N") + ".pending");
             Directory.CreateDirectory(pending);
             try
             {
